@@ -257,4 +257,50 @@ namespace RawInput
             return result;
         }
     }
+
+    /// <summary>
+    /// Stored as one byte by HidCommand. Names match the mapping line's control names, ignoring case.
+    /// </summary>
+    public enum ControllerControl : byte
+    {
+        None = 0,
+        A, B, X, Y,
+        Back, Guide, Start,
+        LeftStick, RightStick,
+        LeftShoulder, RightShoulder,
+        DpUp, DpDown, DpLeft, DpRight,
+        LeftTrigger, RightTrigger,
+        Misc1, Paddle1, Paddle2, Paddle3, Paddle4, Touchpad
+    }
+
+    /// <summary>
+    /// A hat switch's direction; a mapping line's "h0.N" gives the bitmap N.
+    /// </summary>
+    [Flags]
+    public enum HatSwitchBitmap : byte
+    {
+        Up = 1,
+        Right = 2,
+        Down = 4,
+        Left = 8
+    }
+
+    /// <summary>
+    /// The low three bits of RAWKEYBOARD's flags: RI_KEY_BREAK, RI_KEY_E0 and RI_KEY_E1.
+    /// </summary>
+    [Flags]
+    public enum eKeyEventFlags : byte
+    {
+        Released = 1,
+        E0 = 2,
+        E1 = 4
+    }
+
+    /// <summary>
+    /// Stored as one byte by MouseCommand.
+    /// </summary>
+    public enum eMouseCommand : byte
+    {
+        Left, Right, Middle, X1, X2, WheelUp, WheelDown, WheelLeft, WheelRight
+    }
 }

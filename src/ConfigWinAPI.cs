@@ -7,6 +7,8 @@ namespace RawInput {
 	//============================================================================
 	internal static class ConfigWinAPI {
 		const uint CR_SUCCES = 0;
+		const uint CR_BUFFER_SMALL = 0x1A;
+		const uint CR_NO_SUCH_VALUE = 0x25;
 
 		//------------------------------------------------------------------------
 		[DllImport("CfgMgr32.dll", CharSet = CharSet.Unicode)]
@@ -103,6 +105,46 @@ namespace RawInput {
 			// Only the low 16 bits of the returned type are compared.
 			if (DevicePropertyTypes.mask(type, 0xFFFFu) != DevicePropertyType.Guid) return null;
 			return value;
+		}
+
+		//------------------------------------------------------------------------
+		public unsafe static string instancePath(nint node) {
+			check(CM_Get_Device_ID_Size(out int length, node));
+			// The size leaves out the terminating NUL.
+			var chars = new char[length + 1];
+			fixed (char* p = chars) {
+				check(CM_Get_Device_IDW(node, p, chars.Length));
+			}
+			return makeString(chars);
+		}
+
+		//------------------------------------------------------------------------
+		public static string? getString(nint node, in DevicePropertyKey key) {
+			var bytes = getProperty(node, in key, DevicePropertyType.String);
+			return bytes == null ? null : makeString(bytes);
+		}
+
+		//------------------------------------------------------------------------
+		public static string[]? getMultiString(nint node, in DevicePropertyKey key) {
+			var bytes = getProperty(node, in key, DevicePropertyType.StringList);
+			if (bytes == null) return null;
+			return makeString(bytes).Split(new[] { '\0' }, StringSplitOptions.RemoveEmptyEntries);
+		}
+
+		//------------------------------------------------------------------------
+		unsafe static byte[]? getProperty(nint node, in DevicePropertyKey key, DevicePropertyType expected) {
+			// The first call asks for the size. A missing property gives null.
+			int size = 0;
+			uint code = CM_Get_DevNode_PropertyW(node, in key, out var type, null, ref size);
+			if (code == CR_NO_SUCH_VALUE) return null;
+			if (code != CR_BUFFER_SMALL) check(code);
+			var bytes = new byte[size];
+			fixed (byte* p = bytes) {
+				code = CM_Get_DevNode_PropertyW(node, in key, out type, p, ref size);
+			}
+			check(code);
+			type.check(expected);
+			return bytes;
 		}
 
 		//------------------------------------------------------------------------

@@ -5,6 +5,18 @@ using System.Collections.Generic;
 
 namespace RawInput;
 
+internal readonly struct DeviceNameID
+{
+    public readonly string id;
+    public readonly string name;
+
+    public DeviceNameID(string id, string name)
+    {
+        this.id = id;
+        this.name = name;
+    }
+}
+
 internal sealed record DeviceInfo : IDisposable
 {
     public readonly string id;

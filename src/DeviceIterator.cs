@@ -48,6 +48,8 @@ static partial class SetupWinAPI
 
 	const int ERROR_NO_MORE_ITEMS = 259;
 
+	const int ERROR_INSUFFICIENT_BUFFER = 122;
+
 	[StructLayout( LayoutKind.Sequential )]
 	struct SP_DEVICE_INTERFACE_DATA
 	{
@@ -154,5 +156,47 @@ static partial class SetupWinAPI
 
 			yield return new DeviceID( path, id );
 		}
+	}
+
+	/// <summary>
+	/// The first call asks for the size. The detail data is a cbSize field followed by the
+	/// NUL-terminated path; cbSize counts the field and one character, padded to the pointer size.
+	/// </summary>
+	static unsafe (string, SP_DEVINFO_DATA) getDevicePath( nint infoSet, in SP_DEVICE_INTERFACE_DATA ifaceData )
+	{
+		SetupDiGetDeviceInterfaceDetailW( infoSet, in ifaceData, 0, 0, out int requiredSize, 0 );
+		int error = Marshal.GetLastWin32Error();
+		if(error != ERROR_INSUFFICIENT_BUFFER)
+			throw new Win32Exception( error );
+
+		var buffer = new long[( requiredSize + 7 ) / 8];
+		var deviceInfo = new SP_DEVINFO_DATA { cbSize = Marshal.SizeOf<SP_DEVINFO_DATA>() };
+		fixed(long* p = buffer)
+		{
+			*(int*)p = IntPtr.Size == 8 ? 8 : 6;
+			if(!SetupDiGetDeviceInterfaceDetailW( infoSet, in ifaceData, (nint)p, requiredSize, out requiredSize, (nint)( &deviceInfo ) ))
+				throw new Win32Exception( Marshal.GetLastWin32Error() );
+			return ( new string( (char*)( (byte*)p + 4 ) ), deviceInfo );
+		}
+	}
+
+	/// <summary>
+	/// Tries a 256-character buffer, then once more with the size the first call asked for.
+	/// </summary>
+	static unsafe string getDeviceId( nint infoSet, in SP_DEVINFO_DATA deviceInfo )
+	{
+		int size = 256;
+		for(int attempt = 0; attempt < 2; ++attempt)
+		{
+			fixed(char* p = new char[size])
+			{
+				if(SetupDiGetDeviceInstanceIdW( infoSet, in deviceInfo, p, size, out size ))
+					return new string( p );
+			}
+			int error = Marshal.GetLastWin32Error();
+			if(error != ERROR_INSUFFICIENT_BUFFER)
+				throw new Win32Exception( error );
+		}
+		throw new ApplicationException( "SetupDiGetDeviceInstanceId failed" );
 	}
 }

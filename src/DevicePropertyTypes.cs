@@ -2,6 +2,16 @@ using System;
 
 namespace RawInput;
 
+/// <summary>
+/// DEVPROP_TYPE_* values of the properties this library reads.
+/// </summary>
+enum DevicePropertyType : uint
+{
+	Guid = 0x0D,
+	String = 0x12,
+	StringList = String | DevicePropertyTypes.TypemodList,
+}
+
 static class DevicePropertyTypes
 {
 	public const uint TypemodList = 0x2000;

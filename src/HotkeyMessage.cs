@@ -3,6 +3,16 @@ using System;
 namespace RawInput
 {
 	/// <summary>
+	/// Written as one byte in saved messages.
+	/// </summary>
+	public enum eRawInputInterface : byte
+	{
+		Mouse,
+		Keyboard,
+		HID
+	}
+
+	/// <summary>
 	/// A hotkey binding. For keyboard sources it holds either one packed key in command, or a
 	/// multi-key combo with command left at zero.
 	/// </summary>

@@ -5,6 +5,16 @@ using System.Runtime.InteropServices;
 namespace RawInput {
 
 	//============================================================================
+	internal static class WinAPI {
+		public const int WM_INPUT_DEVICE_CHANGE = 0x00FE;
+		public const int WM_INPUT = 0x00FF;
+
+		public const uint RIDEV_REMOVE = 0x00000001;
+		public const uint RIDEV_INPUTSINK = 0x00000100;
+		public const uint RIDEV_DEVNOTIFY = 0x00002000;
+	}
+
+	//============================================================================
 	internal static class InputWinAPI {
 		const int ERROR_INSUFFICIENT_BUFFER = 122;
 

@@ -102,4 +102,111 @@ namespace RawInput {
 		}
 	}
 
+	//============================================================================
+	internal enum RawInputDeviceType: uint {
+		Mouse = 0,
+		Keyboard = 1,
+		Hid = 2,
+	}
+
+	//============================================================================
+	internal enum eRawInputCommand: uint {
+		Input = 0x10000003,
+	}
+
+	//============================================================================
+	internal enum RawInputCode: byte {
+		Input = 0,
+		InputSink = 1,
+	}
+
+	//============================================================================
+	internal enum HIDUsagePage: ushort {
+		Generic = 0x01,
+		Button = 0x09,
+		Consumer = 0x0C,
+	}
+
+	//============================================================================
+	[Flags]
+	public enum RawKeyboardFlags: ushort {
+		Make = 0,
+		KeyBreak = 1,
+		E0 = 2,
+		E1 = 4,
+	}
+
+	//============================================================================
+	[Flags]
+	internal enum RawMouseFlags: ushort {
+		MoveRelative = 0,
+		MoveAbsolute = 1,
+	}
+
+	//============================================================================
+	[Flags]
+	internal enum RawMouseButtons: ushort {
+		LeftDown = 0x0001,
+		LeftUp = 0x0002,
+		RightDown = 0x0004,
+		RightUp = 0x0008,
+		MiddleDown = 0x0010,
+		MiddleUp = 0x0020,
+		Button4Down = 0x0040,
+		Button4Up = 0x0080,
+		Button5Down = 0x0100,
+		Button5Up = 0x0200,
+		MouseWheel = 0x0400,
+		HorizontalWheel = 0x0800,
+	}
+
+	//============================================================================
+	internal readonly struct RawInputDeviceList {
+		public readonly nint device;
+		public readonly RawInputDeviceType type;
+	}
+
+	//============================================================================
+	internal struct RawInputDevice {
+		public HIDUsagePage usagePage;
+		public ushort usage;
+		public uint flags;
+		public nint target;
+	}
+
+	//============================================================================
+	internal readonly struct RawInputHeader {
+		public readonly RawInputDeviceType type;
+		public readonly int size;
+		public readonly nint device;
+		public readonly nint wParam;
+	}
+
+	//============================================================================
+	internal readonly struct RidDeviceInfoMouse {
+		public readonly uint id;
+		public readonly uint numberOfButtons;
+		public readonly uint sampleRate;
+		public readonly int hasHorizontalWheel;
+	}
+
+	//============================================================================
+	internal readonly struct RidDeviceInfoKeyboard {
+		public readonly uint type;
+		public readonly uint subType;
+		public readonly uint keyboardMode;
+		public readonly uint numberOfFunctionKeys;
+		public readonly uint numberOfIndicators;
+		public readonly uint numberOfKeysTotal;
+	}
+
+	//============================================================================
+	internal readonly struct RidDeviceInfoHid {
+		public readonly uint vendorId;
+		public readonly uint productId;
+		public readonly uint versionNumber;
+		public readonly HIDUsagePage usagePage;
+		public readonly ushort usage;
+	}
+
 }
