@@ -4,6 +4,7 @@ using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.IO.Compression;
 using System.Reflection;
+using System.Text;
 
 namespace RawInput
 {
@@ -38,6 +39,45 @@ namespace RawInput
             lines = mem.Slice(length * 16);
         }
 
+        /// <summary>
+        /// Binary search over the sorted GUIDs; the line at the same index is parsed and cached.
+        /// Null when the GUID is absent.
+        /// </summary>
+        public ControllerBindings? lookup(in ControllerGuid guid)
+        {
+            lock (syncRoot)
+            {
+                if (cache.TryGetValue(guid, out var cached)) return cached;
+                var span = guids.Span;
+                int lo = 0, hi = span.Length / 16 - 1;
+                while (lo <= hi)
+                {
+                    var mid = (lo + hi) >> 1;
+                    var cmp = new ControllerGuid(span.Slice(mid * 16, 16)).CompareTo(guid);
+                    if (cmp < 0) lo = mid + 1;
+                    else if (cmp > 0) hi = mid - 1;
+                    else
+                    {
+                        var bindings = new ControllerBindings(line(mid));
+                        cache.Add(guid, bindings);
+                        return bindings;
+                    }
+                }
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Lines are separated by '\n'.
+        /// </summary>
+        private string line(int index)
+        {
+            var span = lines.Span;
+            for (; index > 0; index--) span = span.Slice(span.IndexOf((byte)'\n') + 1);
+            var end = span.IndexOf((byte)'\n');
+            return Net4Compat.GetString(Encoding.UTF8, end < 0 ? span : span.Slice(0, end));
+        }
+
         internal static ZipArchive openArchive()
         {
             var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("RawInput.Data.controls.zip")
@@ -46,6 +86,22 @@ namespace RawInput
             // itself.
             try { return new ZipArchive(stream, ZipArchiveMode.Read); }
             catch { stream.Dispose(); throw; }
+        }
+    }
+
+    static class ControllerLookup
+    {
+        /// <summary>
+        /// The bindings of the first of the device's hardware IDs that the controller database
+        /// holds; null when it holds none.
+        /// </summary>
+        public static ControllerBindings? lookup(string name, IReadOnlyDictionary<string, string> deviceMapping)
+        {
+            foreach (var hwid in HardwareID.list(deviceMapping[name]))
+            {
+                if (ControllerDB.instance.lookup(hwid) is { } bindings) return bindings;
+            }
+            return null;
         }
     }
 

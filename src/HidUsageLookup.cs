@@ -2,6 +2,7 @@ using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.IO.Compression;
+using System.Text;
 using static System.Runtime.InteropServices.MemoryMarshal;
 
 namespace RawInput
@@ -41,6 +42,29 @@ namespace RawInput
             lengths = mem.Slice(0, length);
             mem = mem.Slice(length);
             names = mem;
+        }
+
+        /// <summary>
+        /// The name of a usage packed as RawInputUsage packs it; a usage the table lacks gets
+        /// RawInputUsage's own text.
+        /// </summary>
+        public string lookup(uint usage)
+        {
+            if (cache.TryGetValue(usage, out var name)) return name;
+            var index = Cast<byte, uint>(keys.Span).BinarySearch(usage);
+            if (index < 0)
+            {
+                name = new RawInputUsage(usage).ToString();
+            }
+            else
+            {
+                var lens = lengths.Span;
+                var offset = 0;
+                for (var i = 0; i < index; i++) offset += lens[i];
+                name = Net4Compat.GetString(Encoding.UTF8, names.Span.Slice(offset, lens[index]));
+            }
+            cache.Add(usage, name);
+            return name;
         }
     }
 }
