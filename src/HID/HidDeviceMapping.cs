@@ -11,13 +11,14 @@ namespace RawInput;
 sealed class HidDeviceMapping : IDisposable
 {
 	nint preparsedData;
-	readonly HidButtonCaps[] buttons;
+	// The number of button usages in all ranges, which no report can exceed.
+	readonly uint buttonCount;
 	readonly HatSwitchDesc hatSwitch;
 
-	HidDeviceMapping( nint preparsedData, HidButtonCaps[] buttons, HatSwitchDesc hatSwitch )
+	HidDeviceMapping( nint preparsedData, uint buttonCount, HatSwitchDesc hatSwitch )
 	{
 		this.preparsedData = preparsedData;
-		this.buttons = buttons;
+		this.buttonCount = buttonCount;
 		this.hatSwitch = hatSwitch;
 	}
 
@@ -36,8 +37,9 @@ sealed class HidDeviceMapping : IDisposable
 			if( count > 0 )
 				fixed( HidButtonCaps* p = buttons )
 					HidWinAPI.HidP_GetButtonCaps( HidpReportType.Input, p, ref count, preparsed ).check();
-			if( count < buttons.Length )
-				Array.Resize( ref buttons, count );
+			uint buttonCount = 0;
+			for( int i = 0; i < count; i++ )
+				buttonCount += (uint)( buttons[ i ].usageMax - buttons[ i ].usageMin + 1 );
 
 			HatSwitchDesc hat = default;
 			var values = new HidValueCaps[caps.numberInputValueCaps];
@@ -51,9 +53,9 @@ sealed class HidDeviceMapping : IDisposable
 					hat = new HatSwitchDesc( in values[ i ] );
 			}
 
-			if( buttons.Length > 0 || hat )
+			if( buttonCount > 0 || hat )
 			{
-				var result = new HidDeviceMapping( preparsed, buttons, hat );
+				var result = new HidDeviceMapping( preparsed, buttonCount, hat );
 				preparsed = 0;
 				return result;
 			}
@@ -73,11 +75,9 @@ sealed class HidDeviceMapping : IDisposable
 	public unsafe void pressed( ReadOnlySpan<byte> report, List<uint> list )
 	{
 		list.Clear();
-		uint length = 0;
-		foreach( var b in buttons )
-			length += (uint)( b.usageMax - b.usageMin + 1 );
-		if( length == 0 )
+		if( buttonCount == 0 )
 			return;
+		uint length = buttonCount;
 		var usages = new UsageAndPage[length];
 		fixed( UsageAndPage* p = usages )
 		fixed( byte* r = report )
