@@ -61,32 +61,44 @@ internal sealed record InputDevices : IDisposable
         // end up in one group.
         Dictionary<IntPtr, List<RawDeviceInfo>> children = [];
         int count = 0;
-        foreach (var d in RawDeviceInfo.enumerate(devices)) {
-            string name = d.name;
-            // The indexer throws KeyNotFoundException when a raw device path is missing from the
-            // setup mapping. The mapping ignores case, so paths that differ only in case still
-            // match.
-            IntPtr node = ConfigUtils.findParent(devices[name]);
+        // The device in hand; disposing it again once collected is harmless.
+        RawDeviceInfo? current = null;
+        try {
+            foreach (var d in RawDeviceInfo.enumerate(devices)) {
+                current = d;
+                string name = d.name;
+                // The indexer throws KeyNotFoundException when a raw device path is missing from the
+                // setup mapping. The mapping ignores case, so paths that differ only in case still
+                // match.
+                IntPtr node = ConfigUtils.findParent(devices[name]);
 
-            if (!children.TryGetValue(node, out var subdevices)) {
-                subdevices = [];
-                children.Add(node, subdevices);
+                if (!children.TryGetValue(node, out var subdevices)) {
+                    subdevices = [];
+                    children.Add(node, subdevices);
+                }
+                
+                subdevices.Add(d);
+                ++count;
             }
-            
-            subdevices.Add(d);
-            ++count;
+            var all = new DeviceInfo[children.Count];
+            int idx = 0;
+            HashSet<string> ids = new(children.Count, StringComparer.Ordinal);
+            foreach (var (node, subdevices) in children) {
+                string name = deviceDescription(node, subdevices);
+                string id = ConfigWinAPI.instancePath(node);
+                ids.Add(id);
+                all[idx] = new(id, name, subdevices);
+                ++idx;
+            }
+            return new(all, ids, count);
+        } catch {
+            // A device unplugged since the setup listing makes a lookup throw: release what was read.
+            current?.Dispose();
+            foreach (var subdevices in children.Values)
+                foreach (var d in subdevices)
+                    d.Dispose();
+            throw;
         }
-        var all = new DeviceInfo[children.Count];
-        int idx = 0;
-        HashSet<string> ids = new(children.Count, StringComparer.Ordinal);
-        foreach (var (node, subdevices) in children) {
-            string name = deviceDescription(node, subdevices);
-            string id = ConfigWinAPI.instancePath(node);
-            ids.Add(id);
-            all[idx] = new(id, name, subdevices);
-            ++idx;
-        }
-        return new(all, ids, count);
     }
 
     static string deviceDescription(IntPtr configNode, IEnumerable<RawDeviceInfo> children) {
