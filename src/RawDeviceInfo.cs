@@ -30,7 +30,16 @@ internal sealed record RawDeviceInfo : IDisposable
         if (info.type is RawInputDeviceType.Hid)
         {
             hidMapping = HidDeviceMapping.query(name);
-            controllerBindings = ControllerLookup.lookup(name, deviceMapping);
+            try
+            {
+                controllerBindings = ControllerLookup.lookup(name, deviceMapping);
+            }
+            catch
+            {
+                // The device's node is gone when it was unplugged since the setup listing.
+                hidMapping?.Dispose();
+                throw;
+            }
         }
 
         // The indexer throws for an unmapped name. enumerate constructs this only for names the
