@@ -32,7 +32,7 @@ namespace RawInput {
 		[DllImport("CfgMgr32.dll")]
 		private static extern unsafe uint CM_Get_Device_IDW(
 			nint deviceInstance,
-			char* rdi,
+			char* buffer,
 			int ccLength,
 			uint flags = 0);
 
@@ -41,7 +41,7 @@ namespace RawInput {
 			nint deviceInstance,
 			in DevicePropertyKey key,
 			out DevicePropertyType propertyType,
-			void* rdi,
+			void* buffer,
 			ref int bufferSize,
 			uint flags = 0);
 
@@ -81,7 +81,7 @@ namespace RawInput {
 				deviceInstance: node,
 				key: in key,
 				out var type,
-				rdi: &value,
+				buffer: &value,
 				bufferSize: ref size);
 			check(code);
 			// Throws on any failure, including a type rejected by DevicePropertyTypes.check.
@@ -97,7 +97,7 @@ namespace RawInput {
 				deviceInstance: node,
 				key: in key,
 				propertyType: out var type,
-				rdi: &value,
+				buffer: &value,
 				bufferSize: ref size);
 			// Any failure yields null instead of throwing, so callers can probe nodes that lack
 			// the property.

@@ -41,7 +41,7 @@ static partial class SetupWinAPI
 	static extern bool SetupDiDestroyDeviceInfoList( nint deviceInfoSet );
 
 	[DllImport( "setupapi.dll", EntryPoint = "SetupDiGetDeviceInstanceIdW", SetLastError = true, ExactSpelling = true )]
-	static unsafe extern bool SetupDiGetDeviceInstanceIdW( nint infoSet, in SP_DEVINFO_DATA ifaceData, char* rdi,
+	static unsafe extern bool SetupDiGetDeviceInstanceIdW( nint infoSet, in SP_DEVINFO_DATA deviceInfo, char* instanceId,
 		int size, out int requiredSize );
 
 	const nint INVALID_HANDLE_VALUE = -1;

@@ -23,19 +23,19 @@ namespace RawInput {
 		public static extern uint GetRawInputData(
 			nint lParam,
 			eRawInputCommand uiCommand,
-			nint rdi,
+			nint data,
 			ref int pcbSize,
 			int cbSizeHeader);
 
 		[DllImport("user32.dll", SetLastError = true)]
 		private static extern bool RegisterRawInputDevices(
-			nint rsi,
+			nint devices,
 			int length,
 			int cbSize);
 
 		[DllImport("user32.dll", SetLastError = true)]
 		private static extern uint GetRawInputDeviceList(
-			nint rdi,
+			nint deviceList,
 			ref int count,
 			int cbSize);
 
@@ -43,7 +43,7 @@ namespace RawInput {
 		private static extern int GetRawInputDeviceInfoW(
 			nint device,
 			eDeviceInfoCommand command,
-			nint rdi,
+			nint data,
 			ref int size);
 
 		//------------------------------------------------------------------------
