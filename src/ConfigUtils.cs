@@ -13,24 +13,24 @@ namespace RawInput {
 				// desktop motherboard devices.
 				return item;
 			}
-			var index = ConfigWinAPI.getParentNode(item);
-			if (onUsbBus(index)) {
+			var parent = ConfigWinAPI.getParentNode(item);
+			if (onUsbBus(parent)) {
 				// where possible, move into the USB parent
 				// since that is what most applications will
 				// be looking for to disambiguate devices.
-				item = index;
+				item = parent;
 			}
 
 			// When neither the node nor its parent is on USB, the original node is returned.
 			if (!onUsbBus(item)) {
 				return item;
 			}
-			index = ConfigWinAPI.getParentNode(item);
+			parent = ConfigWinAPI.getParentNode(item);
 			if (ConfigWinAPI
-				.getString(index, in DevicePropertyKeys.Service)
+				.getString(parent, in DevicePropertyKeys.Service)
 				?.Equals("usbccgp", StringComparison.OrdinalIgnoreCase) ?? false) {
 				// skip over USB Composite Device.
-				return index;
+				return parent;
 			}
 			return item;
 		}

@@ -6,7 +6,7 @@ namespace RawInput {
 
 	//============================================================================
 	internal static class ConfigWinAPI {
-		const uint CR_SUCCES = 0;
+		const uint CR_SUCCESS = 0;
 		const uint CR_BUFFER_SMALL = 0x1A;
 		const uint CR_NO_SUCH_VALUE = 0x25;
 
@@ -101,7 +101,7 @@ namespace RawInput {
 				bufferSize: ref size);
 			// Any failure yields null instead of throwing, so callers can probe nodes that lack
 			// the property.
-			if (code != 0) return null;
+			if (code != CR_SUCCESS) return null;
 			// Only the low 16 bits of the returned type are compared.
 			if (DevicePropertyTypes.mask(type, 0xFFFFu) != DevicePropertyType.Guid) return null;
 			return value;
@@ -164,7 +164,7 @@ namespace RawInput {
 
 		//------------------------------------------------------------------------
 		static void check(this uint configStatus) {
-			if (configStatus == CR_SUCCES) return;
+			if (configStatus == CR_SUCCESS) return;
 			// Codes with no mapping get the negative default, which is thrown as an HRESULT
 			// exception instead of a Win32Exception.
 			int e = CM_MapCrToWin32Err(configStatus, unchecked((int)0x80004005));
