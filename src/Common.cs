@@ -88,7 +88,7 @@ namespace RawInput
         /// <summary>
         /// Example: scan code 0x1E with flags 0x01 packs to 0x0001001E.
         /// </summary>
-        public uint pack() => (uint)(byte)flags << 16 | scanCode;
+        public uint pack() => (uint)flags << 16 | scanCode;
 
         internal bool released => flags.HasFlag(eKeyEventFlags.Released);
         public bool Equals(KeyboardKey other) => scanCode == other.scanCode && flags == other.flags;

@@ -133,8 +133,8 @@ namespace RawInput
         {
             // Multiplying spreads the bits of each half, and the final XOR folds the high 32 bits
             // into the result.
-            var x = e1 * (ulong) 0x9e3779b97f4a7c15;
-            var y = e2 * (ulong) 0x9e3779b97f4a7c15;
+            var x = e1 * 0x9e3779b97f4a7c15;
+            var y = e2 * 0x9e3779b97f4a7c15;
             var mix = x ^ y;
             return unchecked((int) (mix ^ (mix >> 32)));
         }

@@ -112,10 +112,10 @@ internal readonly struct HardwareID : IEquatable<HardwareID>
         return new HardwareID(vendor: buff[1], product: buff[2], version: buff[3]);
     }
 
-    public bool Equals(HardwareID other) => pack() is var packed && packed == other.pack();
+    public bool Equals(HardwareID other) => pack() == other.pack();
     public override bool Equals(object? obj) => obj is HardwareID other && Equals(other);
     public override int GetHashCode() => pack().GetHashCode();
 
-    public static bool operator ==(HardwareID a, HardwareID b) => a.pack() is var hwid && hwid == b.pack();
-    public static bool operator !=(HardwareID a, HardwareID b) => a.pack() is var hwid && hwid != b.pack();
+    public static bool operator ==(HardwareID a, HardwareID b) => a.pack() == b.pack();
+    public static bool operator !=(HardwareID a, HardwareID b) => a.pack() != b.pack();
 }
