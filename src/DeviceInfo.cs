@@ -118,9 +118,9 @@ internal sealed record InputDevices : IDisposable
 
     static Dictionary<string, string> deviceMappingDictionary() {
         Dictionary<string, string> mapping = new(StringComparer.OrdinalIgnoreCase);
-        ReadOnlySpan<Guid> setIF = [SetupWinAPI.interfaceMouse, SetupWinAPI.interfaceKeyboard, SetupWinAPI.interfaceHid];
-        foreach (var ik in setIF) {
-            foreach (var did in SetupWinAPI.listDevicePaths(ik)) {
+        ReadOnlySpan<Guid> interfaces = [SetupWinAPI.interfaceMouse, SetupWinAPI.interfaceKeyboard, SetupWinAPI.interfaceHid];
+        foreach (var iface in interfaces) {
+            foreach (var did in SetupWinAPI.listDevicePaths(iface)) {
                 // Add throws ArgumentException if a path is listed twice, including once under two
                 // different interfaces, since the key is the path alone.
                 mapping.Add(did.path, did.id);

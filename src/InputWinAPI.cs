@@ -78,11 +78,11 @@ namespace RawInput {
 			// most 8 times, before giving up.
 			for (int i = 0; i < 8; i++) {
 				int nEntries = list.Length;
-				uint hr;
+				uint count;
 				fixed (RawInputDeviceList* p = list) {
-					hr = GetRawInputDeviceList((nint)p, ref nEntries, cbSizeEntry);
+					count = GetRawInputDeviceList((nint)p, ref nEntries, cbSizeEntry);
 				}
-				if (hr == unchecked((uint)-1L)) {
+				if (count == unchecked((uint)-1L)) {
 					int e = Marshal.GetLastWin32Error();
 					if (e != ERROR_INSUFFICIENT_BUFFER) throw new Win32Exception(e);
 					// A zero required count with an insufficient-buffer error cannot be retried.
@@ -90,9 +90,9 @@ namespace RawInput {
 					list = new RawInputDeviceList[nEntries];
 					continue;
 				}
-				if (hr == 0) return Array.Empty<RawInputDeviceList>();
+				if (count == 0) return Array.Empty<RawInputDeviceList>();
 				// Trims the array to the entries actually written.
-				if (hr < (uint)list.Length) Array.Resize(ref list, (int)hr);
+				if (count < (uint)list.Length) Array.Resize(ref list, (int)count);
 				return list;
 			}
 			throw new ApplicationException("GetRawInputDeviceList unstable readings");
